@@ -22,7 +22,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             }
         }
 
-        public Dictionary<string, (string sampleName, Sign[] signs, string interpretation, double[] ctMeans, int[] detectedCounts, object[] formulaValues)> InterpretationsBySampleInletKey
+        public Dictionary<string, (string, Sign[], string, double[], int[], object[])> InterpretationsBySampleInletKey
         {
             get
             {
@@ -58,7 +58,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         public bool HasControlSection { get; set; }
 
-        public Dictionary<string, (string sampleName, List<double>[] cts, List<bool>[] calls)> CtsAndCallsBySampleInletKey
+        public Dictionary<string, (string, List<double>[], List<bool>[])> CtsAndCallsBySampleInletKey
         {
             get
             {
@@ -510,7 +510,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             return ( cts.ToArray(), counts.ToArray() );
         }
 
-        public virtual (string sampleInletKey, (string sampleName, Sign[] signs, string interpretation, double[] ctMeans, int[] detectedCounts, object[] formulaValues)) ApplyRule( string sampleInletKey )
+        public virtual (string, (string, Sign[], string, double[], int[], object[])) ApplyRule( string sampleInletKey )
         {
             // The base version returns an all-null tuple. A derived processor must override it to
             // produce results.

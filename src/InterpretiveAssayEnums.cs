@@ -12,6 +12,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
         /// Values below Negative are wildcards used only in expected signs, never produced by
         /// SignCaller.
         /// </summary>
+        MethodFail = -6,
+        Pass = -5,
         IndeterminedOrPositive = -4,
         IndeterminedOrNegative = -3,
         Any = -2,

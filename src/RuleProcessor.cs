@@ -18,13 +18,13 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         public InterpretiveAssays ActiveRuleInterpretiveAssays => activeRuleInterpretiveAssays;
 
-        public Dictionary<string, (string sampleName, Sign[] signs, string outcome, double[] meanCts, int[] detectedCounts, object[] formulae)> InterpretationsBySampleInletKey => interpretationsBySampleInletKey;
+        public Dictionary<string, (string, Sign[], string, double[], int[], object[])> InterpretationsBySampleInletKey => interpretationsBySampleInletKey;
 
         public string PositiveRule { get; set; }
 
         public string NegativeRule { get; set; }
 
-        public Dictionary<string, (string sampleName, List<double>[] cts, List<bool>[] calls)> CtsAndCallsBySampleInletKey
+        public Dictionary<string, (string, List<double>[], List<bool>[])> CtsAndCallsBySampleInletKey
         {
             get
             {
@@ -431,7 +431,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             return (tempMeanCts.ToArray(), tempDetectedCounts.ToArray());
         }
 
-        public virtual (string sampleInlet, (string sampleName, Sign[] signs, string interpreation, double[] meanCts, int[] detectedCounts, object[] calculatedValues)) ApplyRule(string sampleInletKey)
+        public virtual (string, (string, Sign[], string, double[], int[], object[])) ApplyRule(string sampleInletKey)
         {
             foreach (var ctAndCalls in ctsAndCallsBySampleInletKey)
             {
