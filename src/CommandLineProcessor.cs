@@ -1091,6 +1091,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             {
                 OptimalMinimumCtGapAlgorithm minimalCalculator =
                     new OptimalMinimumCtGapAlgorithm(this.interpretiveAssays, this.moreSamplesRuleProcessor.CtsAndCallsBySampleInletKey);
+                minimalCalculator.Run();
                 this.moreSamplesRuleProcessor.MinimumCtGaps = minimalCalculator.MinimumCtGaps;
             }
 
