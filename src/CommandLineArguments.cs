@@ -40,7 +40,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
         public string PositionArguments(string key)
         {
             int index;
-            if (int.TryParse(key.TrimStart('$'), out index) && index >= 0 && index < positionArguments.Count)
+            if (int.TryParse(key.TrimStart('$'), out index) && index < positionArguments.Count)
                 return positionArguments[index];
             return null;
         }
