@@ -118,8 +118,8 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
 
         [Theory]
         [InlineData("Run.csv", "Chip Run Info=>Chip Info", "The input file is incorrect.")]
-        [InlineData("Run.csv", "Application Version,4.8.1=>Application Version,4.7.0", "Real-Time PCR Analysis Software v.4.7.1 or later is required.")]
-        [InlineData("Run.csv", "Application Version,4.8.1=>Application Version,abc", "abc is not supported.")]
+        [InlineData("Run.csv", "Application Version,4.7.1=>Application Version,4.7.0", "Real-Time PCR Analysis Software v.4.7.1 or later is required.")]
+        [InlineData("Run.csv", "Application Version,4.7.1=>Application Version,abc", "abc is not supported.")]
         [InlineData("Run.csv", "Export Type,Table Results=>Export Type,Detail Results", "Export type Detail Results is not supported.")]
         [InlineData("Run.csv", ",RP,=>,RNaseP,", "The input data file doesn't contain the following interpretive assays,RP,")]
         [InlineData("Run.csv", "S07-A06,Pat5,Unknown,1,RP=>S07-A06,Pat5,Unknown,1,HEX", "The input data file contains incompatible assay names,HEX,")]
@@ -141,7 +141,7 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
         [Fact]
         public void AnalysisVersionAboveTheMinimumIsTaken()
         {
-            string[] report = Exe.Report(Exe.Input("Run.csv", "Application Version,4.8.1=>Application Version,4.8.0"));
+            string[] report = Exe.Report(Exe.Input("Run.csv", "Application Version,4.7.1=>Application Version,4.8.0"));
 
             Assert.DoesNotContain("Errors", report);
             Assert.Contains("Real-Time PCR Analysis Software Version,4.8.0", report);
