@@ -651,7 +651,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
             }
 
-            return (signs, message, currectDetectedMeanCts, currentDetectedCounts);
+            return (currentSigns, message, currectDetectedMeanCts, currentDetectedCounts);
         }
 
         private bool IsValid(double ctValue)

@@ -1511,6 +1511,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 string key = kp_cs.Key;
                 (string name, _, _, _, _, _) = kp_cs.Value;
                 string plateKey = "$$";
+                if (this.IsMoreSamples())
+                    key = key.Substring(0, key.IndexOf("<"));
 
                 if (hasSampleInletMapping && !this.noControls)
                 {
@@ -1993,8 +1995,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     }
                 }
 
-                // Formula results are kept as objects. Count results are unboxed as int and Minus
-                // results as double, with null or NaN written as NA.
+                // Formula results are kept as objects. Count and CountG results are unboxed as int
+                // and Minus results as double, with null or NaN written as NA.
                 if (!this.ruleHeaders.OutputFormat.Contains("Rev A") && formulaResults != null && formulaResults[j] != null)
                 {
                     int index = 0;
@@ -2010,7 +2012,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         {
                             if (formula.IsReporting)
                             {
-                                if (formula.Operator == "Count" && formulaResults[j] != null && formulaResults[j].Length > 0)
+                                if ((formula.Operator == "Count" || formula.Operator == "CountG") && formulaResults[j] != null && formulaResults[j].Length > 0)
                                 {
                                     int res = (int)formulaResults[j][index];
                                     data += res.ToString() + delimiter;

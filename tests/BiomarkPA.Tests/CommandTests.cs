@@ -83,10 +83,10 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
             Assert.Contains("Control Name,IFC Inlet Location,Plate Name,Plate Barcode,Plate Position,N1,N2,RP,Rule Check,Result", report);
             Assert.Contains("NTC,S01,Plate1,PB001,A1,-,-,-,Invalid,Pass", report);
             Assert.Contains("PTC,S02,Plate1,PB001,A2,+,+,+,Detected,Pass", report);
-            Assert.Contains("Sample Name,IFC Inlet Location,Plate Name,Plate Barcode,Plate Position,N1,N2,RP,N1 N2 Positives,N1-N2 dCt,N1_N2 Interpretation,Plate QC Result", report);
-            Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,2,-1.50,Detected,Pass", report);
-            Assert.Contains("Pat3,S05,Plate1,PB001,A5,+,-,+,1,-999.00,Inconclusive,Pass", report);
-            Assert.Contains("Pat5,S07,Plate1,PB001,A7,+,+,+,2,6.10,Review,Pass", report);
+            Assert.Contains("Sample Name,IFC Inlet Location,Plate Name,Plate Barcode,Plate Position,N1,N2,RP,N1 N2 Positives,Groups,N1-N2 dCt,N1_N2 Interpretation,Plate QC Result", report);
+            Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,2,2,-1.50,Detected,Pass", report);
+            Assert.Contains("Pat3,S05,Plate1,PB001,A5,+,-,+,1,2,-999.00,Inconclusive,Pass", report);
+            Assert.Contains("Pat5,S07,Plate1,PB001,A7,+,+,+,2,2,6.10,Review,Pass", report);
         }
 
         [Fact]
@@ -192,6 +192,18 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,NA", incomplete);
             Assert.Contains("PTC,S02,Plate1,PB001,A2,?,+,+,Fail", failed);
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,Fail", failed);
+        }
+
+        [Fact]
+        public void MultiplexPlateWithIncompleteControlsIsNAAndFailedTaggedControlShowsItsSigns()
+        {
+            string[] incomplete = Exe.Report(Exe.Input("MultiplexRun.csv", "S01,Plate1,PB001=>S01,Plate2,PB002"), "-panel", "Multiplex");
+            string[] failed = Exe.Report(Exe.Input("MultiplexRun.csv",
+                "S02-A01,PTC<A>;PTC<B>,Unknown,1,N1<A>,Test,24.0,0.9,Pass=>S02-A01,PTC<A>;PTC<B>,Unknown,1,N1<A>,Test,999,0.9,Fail",
+                "S02-A02,PTC<A>;PTC<B>,Unknown,1,N1<A>,Test,24.2,0.9,Pass=>S02-A02,PTC<A>;PTC<B>,Unknown,1,N1<A>,Test,999,0.9,Fail"), "-panel", "Multiplex");
+
+            Assert.Contains("Pat1,S03,A,Plate1,PB001,A3,+,+,Detected,NA", incomplete);
+            Assert.Contains("PTC,S02,A,Plate1,PB001,A2,-,+,Fail", failed);
         }
     }
 }
