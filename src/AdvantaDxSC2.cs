@@ -258,7 +258,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 int rbrack = assayInletName.IndexOf('>');
                 // The tag must be non-empty and enclosed in brackets. Only the first '<' and first
                 // '>' are used, and a '>' that comes before '<' also fails here.
-                if (lbrack == -1 || rbrack == -1 || lbrack + 1 == rbrack)
+                if (lbrack == -1 || rbrack == -1 || lbrack + 1 >= rbrack)
                 {
                     lastError = "Assay inlet annotation: " + assayInletName + " doesn't contain a proper tag.";
                     return false;

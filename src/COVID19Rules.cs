@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 
@@ -34,7 +35,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         public COVID19Rules(string filepath)
         {
-            InputRules(filepath);
+            if (!InputRules(filepath))
+                throw new Exception("The specified rule has a row with the wrong number of fields.");
         }
         /// <summary>
         /// Each line is comma-split with the first field as key; settings lines may appear in any
@@ -57,6 +59,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
             int csvRowCount = 0;
             string line;
+            using (reader)
             while ((line = reader.ReadLine()) != null)
             {
                 string[] values = line.Split(',');
@@ -64,7 +67,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
                 if (values[0] == "Maximum Positive Ct")
                 {
-                    maximumPostiveCt = Convert.ToDouble(values[1]);
+                    maximumPostiveCt = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
                 }
                 else if (values[0] == "Number of Positives")
                 {
@@ -92,7 +95,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     // interpretation; with 3 assays that is 5 fields.
                     int NumInterpretiveRules = NumInterpretiveAssays + 2;
 
-                    // A malformed rule row stops reading; earlier rules and settings stay loaded.
+                    // A malformed rule row stops reading, and the constructor then throws.
                     if (valuesCount != NumInterpretiveRules)
                     {
                         success = false;
@@ -118,7 +121,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
                 csvRowCount++;
             }
-            reader.Close();
 
             return success;
         }

@@ -476,8 +476,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         /// <summary>
         /// Reads the rows after a "Rule Parameters[:type]" line until the first row with an empty
-        /// first cell. Rows with fewer than four cells are skipped. The threshold is parsed with
-        /// the current culture, so a comma-decimal culture changes how "0.5" is read.
+        /// first cell. Rows with fewer than four cells are skipped. The rule file is comma-separated,
+        /// so the threshold is parsed with a '.' decimal point whatever the current culture.
         /// </summary>
         private void ReadRuleParameters(StreamReader streamReader)
         {
@@ -513,7 +513,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         rule.RuleName = parts[0];
                         rule.ExportColumnName = parts[1];
                         rule.VariableName = parts[2];
-                        rule.DeltaCtThresholdValue = double.Parse(parts[3]);
+                        rule.DeltaCtThresholdValue = double.Parse(parts[3], CultureInfo.InvariantCulture);
                         dCtThrsholdRuleParameters.Add(rule);
 
                     }
@@ -1126,7 +1126,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
             if (!String.IsNullOrEmpty(outputFilename))
             {
                 string directoryName = Path.GetDirectoryName(outputFilename);
-                if (!Directory.Exists(directoryName))
+                // A bare file name has no directory part and is written to the current directory.
+                if (!String.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
                 {
                     message = "The output directory " + directoryName + " doesn't exist.";
                     System.Console.WriteLine(message);
@@ -1621,18 +1622,13 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     }
 
                     string plateKey = "$$";
-                    // When there is mapping data but none for this inlet, no plate cells are
-                    // written for the row. NA cells are written only when the input had no mapping
-                    // section at all.
-                    if (hasSampleInletMapping)
+                    // NA cells are written when the input has no mapping for this inlet, so that
+                    // later columns stay aligned.
+                    if (hasSampleInletMapping && this.sampleInletToPlateMapping.ContainsKey(key))
                     {
-                        if (this.sampleInletToPlateMapping.ContainsKey(key))
-                        {
-                            (string plate_name, string plate_barcode, string plate_position) = this.sampleInletToPlateMapping[key];
-                            plateKey = plate_name + "$$" + plate_barcode;
-                            data += plate_name + delimiter + plate_barcode + delimiter + plate_position + delimiter;
-
-                        }
+                        (string plate_name, string plate_barcode, string plate_position) = this.sampleInletToPlateMapping[key];
+                        plateKey = plate_name + "$$" + plate_barcode;
+                        data += plate_name + delimiter + plate_barcode + delimiter + plate_position + delimiter;
                     }
                     else
                         data += "NA" + delimiter + "NA" + delimiter + "NA" + delimiter;
@@ -1869,6 +1865,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         foreach (var fResult in formulaResultObjects)
                             lists[sampleIndex].Add(fResult);
                     }
+                    else if (kpRule.Value.Formulae != null)
+                        lists[sampleIndex].AddRange(new object[kpRule.Value.Formulae.Length]);
 
                     InterpretiveAssays activeAssays = kpRule.Value.ActiveRuleInterpretiveAssays;
                     // A rule's active assays can be fewer than the interpretive assays. Assays the
@@ -1896,8 +1894,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 ruleIndex++;
             }
 
-            // A sample whose rules produced no formula results gets null here. The writer then
-            // skips its formula columns completely instead of writing empty cells.
+            // A rule that produced no formula results for a sample adds one null per formula, which
+            // the writer shows as NA. Only a sample whose rules have no formulas at all gets null.
             for (int i = 0; i < sampleInletKeys.Length; i++)
             {
                 var list = lists[i];
@@ -1996,7 +1994,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
 
                 // Formula results are kept as objects. Count and CountG results are unboxed as int
-                // and Minus results as double, with null or NaN written as NA.
+                // and Minus results as double, with null (and NaN) written as NA.
                 if (!this.ruleHeaders.OutputFormat.Contains("Rev A") && formulaResults != null && formulaResults[j] != null)
                 {
                     int index = 0;
@@ -2014,8 +2012,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                             {
                                 if ((formula.Operator == "Count" || formula.Operator == "CountG") && formulaResults[j] != null && formulaResults[j].Length > 0)
                                 {
-                                    int res = (int)formulaResults[j][index];
-                                    data += res.ToString() + delimiter;
+                                    int? res = (int?)formulaResults[j][index];
+                                    data += (res.HasValue ? res.Value.ToString() : "NA") + delimiter;
                                 }
                                 else if (formula.Operator == "Minus" && formulaResults[j] != null && formulaResults[j].Length > 0)
                                 {

@@ -64,6 +64,10 @@ namespace Pelmemex.BioMark.BiomarkC19I
         /// </summary>
         public (Sign[], object[], string, object[]) Interpret(string sampleInletKey, List<double>[] cts, List<bool>[] calls, double[] meanCts, double[] meanCts_fp)
         {
+            // Reference data belongs to the inlet interpreted now; none is kept from the last one.
+            ReferenceRuleActiveInterpretiveAssayNames.Clear();
+            ReferenceRuleMeanCts.Clear();
+            ReferenceRuleDetectedCounts.Clear();
             Sign[] fromCtSigns = new Sign[interpretiveAssays.Count];
 
             for (int i = 0; i < interpretiveAssays.Count; i++)

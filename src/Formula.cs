@@ -61,7 +61,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         private bool HasGroupOperator()
         {
-            if (groupOperators.Length > 1)
+            if (groupOperators.Length > 0)
             {
                 foreach (var groupOperator in groupOperators)
                     if (groupOperator == Operator) return true;
@@ -199,7 +199,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         /// <summary>
         /// Returned indices are positions in the active rule assay list, so they index signs and
-        /// fromCtSigns directly.
+        /// fromCtSigns directly. A group operator's operands are the assays of its groups.
         /// </summary>
         private List<int> GetNoneOperandAssayIndices()
         {
@@ -207,7 +207,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
             for (int i = 0; i < activeRuleInterpretiveAssays.Count; i++)
             {
                 string assayName = activeRuleInterpretiveAssays[i].Name;
-                if( !Operands.Contains(assayName) )
+                bool isOperand = HasGroupOperator() ? operandsByGroupKey.Values.Any(assays => assays.Contains(assayName)) : Operands.Contains(assayName);
+                if( !isOperand )
                     indices.Add(i);
             }
 

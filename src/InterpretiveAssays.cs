@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 
@@ -61,15 +62,15 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
                     InterpretiveAssay interpretiveAssay = new InterpretiveAssay();
                     interpretiveAssay.Name = cells[0];
-                    // Columns are name, maximum positive Ct and number of positives. Conversion
-                    // uses the current culture and throws on bad text.
-                    interpretiveAssay.MaximumPostiveCt = Convert.ToDouble(cells[1]);
+                    // Columns are name, maximum positive Ct and number of positives. Numbers
+                    // take a '.' decimal point whatever the culture, and bad text throws.
+                    interpretiveAssay.MaximumPostiveCt = Convert.ToDouble(cells[1], CultureInfo.InvariantCulture);
                     interpretiveAssay.NumberOfPositives = Convert.ToInt32(cells[2]);
                     // The gap and uncertain zone are read only when the row has at least five
                     // cells and the gap cell is non-empty. Otherwise they keep their defaults.
                     if (cells.Length > 4 && !string.IsNullOrEmpty(cells[3]))
                     {
-                        interpretiveAssay.MinimumCtGap = Convert.ToDouble(cells[3]);
+                        interpretiveAssay.MinimumCtGap = Convert.ToDouble(cells[3], CultureInfo.InvariantCulture);
                         interpretiveAssay.UncertainZone =cells[4];
                     }
 

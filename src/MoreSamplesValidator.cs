@@ -129,13 +129,13 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 {
                     //assayNameTag is string(format: "Assay<Tag>") name for each specific inlet(eg. TARGET1)
 
-                    if(!assayNameTag.Contains(name))
+                    if(!assayNameTag.StartsWith(name + "<", StringComparison.Ordinal))
                         continue;
 
                     int left = assayNameTag.IndexOf('<');
                     int right = assayNameTag.IndexOf('>');
-                    // With no brackets, left and right are -1 and Substring(0, -1) throws. "A<>"
-                    // gives an empty tag and is rejected below.
+                    // Without a '>' the length is negative and Substring throws. "A<>" gives an
+                    // empty tag and is rejected below.
                     string tag = assayNameTag.Substring(left + 1, right - left - 1);
 
                     if (string.IsNullOrEmpty(tag))
@@ -191,9 +191,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     int left = tag.IndexOf('<');
                     int right = tag.IndexOf('>');
 
-                    // This rejects a missing bracket and an empty "<>". A '>' that comes before
-                    // '<' is not caught here and makes Substring throw.
-                    if (left == -1 || right == -1 || left + 1 == right)
+                    // This rejects a missing bracket, an empty "<>" and a '>' that comes before '<'.
+                    if (left == -1 || right == -1 || left + 1 >= right)
                     {
                         lastError = "Sample inlet annotation: " + tag + " doesn't contain a proper tag.";
                         return false;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Pelmemex.BioMark.BiomarkC19I
@@ -54,7 +55,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
             ReferenceRuleMeanCts = new List<double>();
             ReferenceRuleDetectedCounts = new List<int>();
             ReferenceRuleActiveInterpretiveAssayNames = new List<string>();
-            ReadRuleFile(streamReader, ruleKey);
+            if (!ReadRuleFile(streamReader, ruleKey))
+                throw new Exception("The specified rule has a row with the wrong number of fields.");
         }
 
         private bool ReadRuleFile(System.IO.StreamReader streamReader, string ruleKey = null)
@@ -277,7 +279,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 leftInterval = threshold;
             else
             {
-                bool result = double.TryParse(intervalPair[0], out leftInterval);
+                bool result = double.TryParse(intervalPair[0], NumberStyles.Float, CultureInfo.InvariantCulture, out leftInterval);
                 if (!result)
                     throw new Exception("The specified interval value is invalid.");
             }
@@ -286,7 +288,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 rightInterval = threshold;
             else
             {
-                bool result = double.TryParse(intervalPair[1], out rightInterval);
+                bool result = double.TryParse(intervalPair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out rightInterval);
                 if (!result)
                     throw new Exception("The specified interval value is invalid");
             }
@@ -455,6 +457,10 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         private (Sign[] signs, string interpreation, double[] meanCts, int[] detectedCounts, object[] calculatedValues) Interpret(string sampleInletKey, string sampleName, List<double>[] cts, List<bool>[] calls)
         {
+            // Reference data belongs to the sample interpreted now; none is kept from the last one.
+            ReferenceRuleActiveInterpretiveAssayNames.Clear();
+            ReferenceRuleMeanCts.Clear();
+            ReferenceRuleDetectedCounts.Clear();
             bool refereneceRuleChecked = false;
 
             if (cts.Length != activeRuleInterpretiveAssays.Count) return (null, string.Empty, null, null, null);

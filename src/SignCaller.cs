@@ -5,9 +5,9 @@ namespace Pelmemex.BioMark.BiomarkC19I
     public static class SignCaller
     {
         /// <summary>
-        /// Each replicate with Ct at or below MaximumPostiveCt counts as positive or negative by
-        /// its call; above it counts as indeterminate. Positive wins over Negative, which wins over
-        /// Indetermined.
+        /// A replicate with Ct at or below MaximumPostiveCt counts as positive when it is called, and
+        /// toward neither sign when it is not. Enough positives give Positive; else enough replicates
+        /// above MaximumPostiveCt (indeterminateCount) give Negative; otherwise Indetermined.
         /// </summary>
         public static Sign GetSignFromCtsAndCalls(InterpretiveAssay interpretiveAssay, List<double> cts, List<bool> calls, string positiveRule, string negativeRule)
         {

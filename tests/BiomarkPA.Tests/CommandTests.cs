@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Pelmemex.BioMark.BiomarkC19I.Tests
@@ -87,6 +88,41 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,2,2,-1.50,Detected,Pass", report);
             Assert.Contains("Pat3,S05,Plate1,PB001,A5,+,-,+,1,2,-999.00,Inconclusive,Pass", report);
             Assert.Contains("Pat5,S07,Plate1,PB001,A7,+,+,+,2,2,6.10,Review,Pass", report);
+            // Rule #4 takes any N2 sign: N2 is one of the grouped operands of the CountG formula.
+            Assert.Contains("Pat2,S04,Plate1,PB001,A4,-,-,+,0,1,NA,Not Detected,Pass", report);
+        }
+
+        [Fact]
+        public void FormulaColumnsWithoutResultsAreNAAndEachControlInletKeepsItsReferenceCts()
+        {
+            string[] report = Exe.Report(Exe.Input("Run.csv",
+                "S04-A03,Pat2,Unknown,1,N2,Test,999,0.9,Fail=>S04-A03,Pat2,Unknown,1,N2,Test,22.0,0.9,Pass",
+                "S04-A04,Pat2,Unknown,1,N2,Test,999,0.9,Fail=>S04-A04,Pat2,Unknown,1,N2,Test,22.4,0.9,Pass",
+                "S06-A01,Pat4,Unknown,1,N1,Test,999,0.9,Fail=>S06-A01,Pat4,Unknown,1,N1,Test,30.0,0.9,Pass",
+                ",Pat5,=>,PTC,"), "-panel", "Formulas", "-ct");
+
+            // Pat2 matches Rule #4's signs but fails its first formula; Pat4 matches no rule. The
+            // second PTC fails its rule check, so the plate fails.
+            Assert.Contains("Pat2,S04,Plate1,PB001,A4,-,+,+,1,NA,NA,Inconclusive,Fail,0,2,2,999.00,22.20,26.25", report);
+            Assert.Contains("Pat4,S06,Plate1,PB001,A6,?,-,-,NA,NA,NA,Inconclusive,Fail,1,0,0,30.00,999.00,999.00", report);
+            Assert.Contains("PTC,S07,Plate1,PB001,A7,+,+,+,Review,Fail,2,2,2,2,2,2,30.20,24.10,25.10,30.20,24.10,25.10", report);
+        }
+
+        [Fact]
+        public void CommaDecimalCultureReadsThePanelWithADecimalPoint()
+        {
+            File.WriteAllText(Path.Combine(Exe.Folder, "Rules", "Decimal.csv"),
+                File.ReadAllText(Path.Combine(Exe.Folder, "Rules", "Formulas.csv")).Replace("dCtLimit,3", "dCtLimit,3.5").Replace("N1,32,2", "N1,32.5,2"));
+            string input = Path.Combine(Exe.NewFolder(), "Run.csv");
+            File.WriteAllText(input, Regex.Replace(File.ReadAllText(RunCsv).Replace(',', ';'), @"(;\d+)\.(\d+;0)", "$1,$2"));
+            string output = Path.Combine(Exe.NewFolder(), "report.csv");
+
+            Exe.RunIn("de_DE.UTF-8", input, output, "-panel", "Decimal");
+
+            string[] report = File.ReadAllLines(output);
+            Assert.Contains("Maximum Detected Ct;32,50;32,00;32,00", report);
+            Assert.Contains("dCt;3,5", report);
+            Assert.Contains("Pat5;S07;Plate1;PB001;A7;+;+;+;2;2;6,10;Review;Pass", report);
         }
 
         [Fact]
@@ -102,6 +138,10 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
             // Pat4 is 8.4 cycles behind Pat3 in inlet S04: within the panel's gap of 10, but past
             // the gap of about 7.6 that the late replicate cluster of the run gives.
             Assert.Contains("Pat4,S04,B,Plate1,PB001,A4,!,+,Retest,Pass", report);
+
+            // A tag named like an assay: only "RP<tag>" annotations belong to the assay RP.
+            string[] tagRP = Exe.Report(Exe.Input("MultiplexRun.csv", "<B>=><RP>"), "-panel", "Multiplex");
+            Assert.Contains("Pat2,S03,RP,Plate1,PB001,A3,-,+,Not Detected,Pass", tagRP);
         }
 
         [Fact]
@@ -114,6 +154,11 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
             string[] report = File.ReadAllLines(input);
             Assert.Equal("Biomark Pathogen Detection Software Output (Rev B)", report[0]);
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,Pass", report);
+
+            // A bare name is a file in the current directory.
+            File.Copy(RunCsv, Path.Combine(Exe.Folder, "Bare.csv"), true);
+            Exe.Run("Bare.csv");
+            Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,Pass", File.ReadAllLines(Path.Combine(Exe.Folder, "Bare.csv")));
         }
 
         [Theory]
@@ -160,6 +205,19 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
         }
 
         [Fact]
+        public void PanelWithAShortRuleRowIsNotReported()
+        {
+            File.WriteAllText(Path.Combine(Exe.Folder, "Rules", "ShortRow.csv"),
+                File.ReadAllText(Path.Combine(Exe.Folder, "Rules", "InterpretiveRules.csv")).Replace("Rule #2,+,-,*,", "Rule #2,+,-,"));
+            string report = Path.Combine(Exe.NewFolder(), "report.csv");
+
+            string output = Exe.Run(RunCsv, report, "-panel", "ShortRow");
+
+            Assert.DoesNotContain("Export successful.", output);
+            Assert.False(File.Exists(report));
+        }
+
+        [Fact]
         public void NvbPrintsNameVersionAndBuildNumber()
         {
             string output = Exe.Run("-nvb");
@@ -187,9 +245,11 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
         public void PlateWithIncompleteControlsIsNAAndPlateWithFailedControlFails()
         {
             string[] incomplete = Exe.Report(Exe.Input("Run.csv", "S02,Plate1,PB001=>S02,Plate2,PB002"));
+            string[] unmapped = Exe.Report(Exe.Input("Run.csv", "S01,Plate1,PB001,A1\n=>"));
             string[] failed = Exe.Report(Exe.Input("Run.csv", "S02-A01,PTC,Unknown,1,N1,Test,24.1,0.9,Pass=>S02-A01,PTC,Unknown,1,N1,Test,999,0.9,Fail"));
 
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,NA", incomplete);
+            Assert.Contains("NTC,S01,NA,NA,NA,-,-,-,Pass", unmapped);
             Assert.Contains("PTC,S02,Plate1,PB001,A2,?,+,+,Fail", failed);
             Assert.Contains("Pat1,S03,Plate1,PB001,A3,+,+,+,Detected,Fail", failed);
         }

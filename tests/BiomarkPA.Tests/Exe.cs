@@ -13,7 +13,12 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static string Run(params string[] args)
+        public static string Run(params string[] args) => RunIn(null, args);
+
+        /// <summary>
+        /// Runs under the given locale (LC_ALL), or under the machine's when it is null.
+        /// </summary>
+        public static string RunIn(string locale, params string[] args)
         {
             var startInfo = new ProcessStartInfo("mono", "BiomarkPA.exe " + string.Join(" ", args))
             {
@@ -22,6 +27,8 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
                 RedirectStandardOutput = true
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (locale != null)
+                startInfo.EnvironmentVariables["LC_ALL"] = locale;
             using (var process = Process.Start(startInfo))
             {
                 string output = process.StandardOutput.ReadToEnd();

@@ -32,6 +32,9 @@ namespace Pelmemex.BioMark.BiomarkC19I.Tests
                 Assert.Equal(new[] { Sign.Negative, Sign.Positive }, signs);
                 Assert.Equal("Negative", interpretation);
             }
+
+            File.WriteAllText(Path.Combine(folder, "short.csv"), text.Replace("Rule #2,-,+,", "Rule #2,-,"));
+            Assert.Throws<System.Exception>(() => new COVID19Rules(Path.Combine(folder, "short.csv")));
         }
 
         [Fact]
