@@ -295,42 +295,42 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         public override void SetCtsAndCallsBySampleInletKey(string[] fields)
         {
-            // Rows of type Blank are dropped before parsing. The sample name is the text before
-            // the first '-' in the first field, so a name with no '-' throws.
+            // Rows of type Blank are dropped before parsing. The inlet key is the text before
+            // the first '-' in the first field, so a first field with no '-' throws.
             if (fields[2] == "Blank") return;
 
-            var indexOfLessThan = fields[0].IndexOf('-');
-            var sampleName = fields[0].Substring(0, indexOfLessThan);
-            var sampleType = fields[1];
+            var endIndex = fields[0].IndexOf('-');
+            var sampleInletKey = fields[0].Substring(0, endIndex);
+            var taggedSampleName = fields[1];
             var assayName = fields[4];
             var ct = Convert.ToDouble(fields[6]);
             // Both Pass and mPass count as a detection call. Every other value counts as no call.
             var call = fields[8] == "Pass" || fields[8] == "mPass";
 
-            if (taggedCtsAndCallsBySampleInletKey.ContainsKey(sampleName))
+            if (taggedCtsAndCallsBySampleInletKey.ContainsKey(sampleInletKey))
             {
                 //if the sample key is already in the dictionary then we
                 //need to update the lists inside of the tuple because we
                 //can't modify the list within the tuple
-                var entry = this.taggedCtsAndCallsBySampleInletKey[sampleName];
-                var tag = entry.Item2;
+                var entry = this.taggedCtsAndCallsBySampleInletKey[sampleInletKey];
+                var taggedAssayNames = entry.Item2;
                 var cts = entry.Item3;
                 var calls = entry.Item4;
                 // The three lists stay index-aligned, so each row adds one assay name, one Ct and
                 // one call together.
-                tag.Add(assayName);
+                taggedAssayNames.Add(assayName);
                 cts.Add(ct);
                 calls.Add(call);
             }
             else
             {
-                var tag = new List<string>();
+                var taggedAssayNames = new List<string>();
                 var cts = new List<double>();
                 var calls = new List<bool>();
-                tag.Add(assayName);
+                taggedAssayNames.Add(assayName);
                 cts.Add(ct);
                 calls.Add(call);
-                this.taggedCtsAndCallsBySampleInletKey.Add(sampleName, (sampleType, tag, cts, calls));
+                this.taggedCtsAndCallsBySampleInletKey.Add(sampleInletKey, (taggedSampleName, taggedAssayNames, cts, calls));
             }
         }
 
@@ -359,37 +359,37 @@ namespace Pelmemex.BioMark.BiomarkC19I
             foreach (var entry in this.ctsAndCallsBySampleInletKey)
             {
                 string sampleInletTagKey = entry.Key;
-                (string sampleType, List<double>[] cts, List<bool>[] calls) = entry.Value;
+                (string sampleName, List<double>[] cts, List<bool>[] calls) = entry.Value;
 
-                (string sampleName, string tag) = ParseSampleNameTagPair(sampleInletTagKey);
-                // A key without '<' is stored under the empty name in the minimum map but parsed
+                (string sampleInlet, string tag) = ParseSampleInletTagPair(sampleInletTagKey);
+                // A key without '<' is stored under the empty inlet in the minimum map but parsed
                 // with a Substring length of -1 here, so every key must carry a tag.
-                double[] minCts = minCtsPerSampleInlet[sampleName];
+                double[] minCts = minCtsPerSampleInlet[sampleInlet];
 
                 (Sign[] signs, string message, double[] detectedMeanCts, int[] detectedCounts)
                     = Interpret(cts, calls, minCts, dCtsPerAssay);
 
                 this.interpretationsBySampleInletKey
-                    .Add(sampleInletTagKey, (sampleType, signs, message, detectedMeanCts, detectedCounts, null));
+                    .Add(sampleInletTagKey, (sampleName, signs, message, detectedMeanCts, detectedCounts, null));
             }
         }
 
         private Dictionary<string, double[]> GetMiniCtsPerSampleInlet()
         {
             int numberOfAssays = this.activeRuleInterpretiveAssays.Count;
-            var replicateCtsAndCallsBySampleInlet
+            var signsAndMeanCtsBySampleInlet
                 = new Dictionary<string, (List<Sign>[], List<double>[])>();
             foreach (var entry in ctsAndCallsBySampleInletKey)
             {
                 string sampleInletTagKey = entry.Key;
-                (string sampleType, List<double>[] cts, List<bool>[] calls) = entry.Value;
+                (string sampleName, List<double>[] cts, List<bool>[] calls) = entry.Value;
 
                 (Sign[] signs, double[] meanCts) = CalculateReplicateCtMeanAndAssaySign(cts, calls);
 
                 string sampleInletName = ExtractSampleInletKey(sampleInletTagKey);
-                if (replicateCtsAndCallsBySampleInlet.ContainsKey(sampleInletName))
+                if (signsAndMeanCtsBySampleInlet.ContainsKey(sampleInletName))
                 {
-                    (var signsPerAssay, var meanCtsPerAssay) = replicateCtsAndCallsBySampleInlet[sampleInletName];
+                    (var signsPerAssay, var meanCtsPerAssay) = signsAndMeanCtsBySampleInlet[sampleInletName];
                     for (int i = 0; i < numberOfAssays; i++)
                     {
                         signsPerAssay[i].Add(signs[i]);
@@ -407,20 +407,20 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         signsPerAssay[i].Add(signs[i]);
                         meanCtsPerAssay[i].Add(meanCts[i]);
                     }
-                    replicateCtsAndCallsBySampleInlet.Add(sampleInletName, (signsPerAssay, meanCtsPerAssay));
+                    signsAndMeanCtsBySampleInlet.Add(sampleInletName, (signsPerAssay, meanCtsPerAssay));
                 }
             }
 
             var minCtBySampleInlet = new Dictionary<string, double[]>();
-            foreach (var entry in replicateCtsAndCallsBySampleInlet)
+            foreach (var entry in signsAndMeanCtsBySampleInlet)
             {
-                string sampleName = entry.Key;
+                string sampleInlet = entry.Key;
                 (var signsPerAssay, var meanCtsPerAssay) = entry.Value;
 
-                if (!minCtBySampleInlet.ContainsKey(sampleName))
+                if (!minCtBySampleInlet.ContainsKey(sampleInlet))
                 {
                     double[] minCts = new double[numberOfAssays];
-                    minCtBySampleInlet.Add(sampleName, minCts);
+                    minCtBySampleInlet.Add(sampleInlet, minCts);
                 }
 
                 for (int i = 0; i < numberOfAssays; i++)
@@ -434,7 +434,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     if (filtered.Count() > 0)
                         ct = filtered.ToArray().Where(e => e > 0).Min();
 
-                    minCtBySampleInlet[sampleName][i] = ct;
+                    minCtBySampleInlet[sampleInlet][i] = ct;
                 }
             }
 
@@ -451,29 +451,29 @@ namespace Pelmemex.BioMark.BiomarkC19I
             foreach (KeyValuePair<string, (string, List<double>[], List<bool>[])> entry in this.ctsAndCallsBySampleInletKey)
             {
                 string sampleInletTagKey = entry.Key;
-                (string sampleType, List<double>[] cts, List<bool>[] calls) = entry.Value;
+                (string sampleName, List<double>[] cts, List<bool>[] calls) = entry.Value;
 
-                if (!controlRuleProcessor.IsControl(sampleType))
+                if (!controlRuleProcessor.IsControl(sampleName))
                     continue;
 
-                (string sampleName, string tag) = ParseSampleNameTagPair(sampleInletTagKey);
-                double[] minCts = minCtsPerSampleInlet[sampleName];
+                (string sampleInlet, string tag) = ParseSampleInletTagPair(sampleInletTagKey);
+                double[] minCts = minCtsPerSampleInlet[sampleInlet];
 
                 (Sign[] signs, string message, double[] detectedMeanCts, int[] detectedCounts)
-                    = InterpretControl(sampleType, cts, calls, minCts, dCtsPerAssay, controlRuleProcessor);
+                    = InterpretControl(sampleName, cts, calls, minCts, dCtsPerAssay, controlRuleProcessor);
 
                 controlRuleProcessor.InterpretationsBySampleInletKey.Add(
-                    sampleInletTagKey, (sampleType, signs, message, detectedMeanCts, detectedCounts, null));
+                    sampleInletTagKey, (sampleName, signs, message, detectedMeanCts, detectedCounts, null));
             }
         }
 
-        private (string sampleName, string tag) ParseSampleNameTagPair(string sampleInletTagKey)
+        private (string sampleInlet, string tag) ParseSampleInletTagPair(string sampleInletTagKey)
         {
             int leftBracketPos = sampleInletTagKey.IndexOf('<');
             int rightBracketPos = sampleInletTagKey.IndexOf('>');
 
-            int sampleNameLen = leftBracketPos;
-            string sampleName = sampleInletTagKey.Substring(0, sampleNameLen);
+            int sampleInletLen = leftBracketPos;
+            string sampleInlet = sampleInletTagKey.Substring(0, sampleInletLen);
             int tagSubStrLen = rightBracketPos - leftBracketPos - 1;
             // An empty or reversed bracket pair gives an empty tag instead of throwing.
             if (tagSubStrLen <= 0) tagSubStrLen = 0;
@@ -481,7 +481,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             if (tagSubStrLen > 0)
                 tag = sampleInletTagKey.Substring(leftBracketPos + 1, tagSubStrLen);
 
-            return (sampleName, tag);
+            return (sampleInlet, tag);
         }
 
         private string ExtractSampleInletKey(string sampleInletTagKey)
@@ -588,20 +588,20 @@ namespace Pelmemex.BioMark.BiomarkC19I
             InterpretiveAssays interpretiveAssays
                 = controlRuleProcessor.ActiveRuleInterpretiveAssays;
 
-            var currectDetectedMeanCts = new double[interpretiveAssays.Count];
+            var currentDetectedMeanCts = new double[interpretiveAssays.Count];
             var currentDetectedCounts = new int[interpretiveAssays.Count];
             var currentSigns = new Sign[interpretiveAssays.Count];
             for (int assayIndex = 0; assayIndex < interpretiveAssays.Count; assayIndex++)
             {
-                (currectDetectedMeanCts[assayIndex], currentDetectedCounts[assayIndex])
+                (currentDetectedMeanCts[assayIndex], currentDetectedCounts[assayIndex])
                         = DetectedMeanCtsAndCountsProcessor.Calculate(cts[assayIndex], calls[assayIndex]);
 
                 currentSigns[assayIndex] = SignCaller.GetSignFromCtsAndCalls(
                     interpretiveAssays[assayIndex], cts[assayIndex], calls[assayIndex],
                      PositiveRule, NegativeRule);
-                if (IsValid(currectDetectedMeanCts[assayIndex]))
+                if (IsValid(currentDetectedMeanCts[assayIndex]))
                 {
-                    double ctGap = currectDetectedMeanCts[assayIndex] - minCtsPerAssay[assayIndex];
+                    double ctGap = currentDetectedMeanCts[assayIndex] - minCtsPerAssay[assayIndex];
                     if (currentSigns[assayIndex] == Sign.Positive)
                     {
                         if (UncertainZones[assayIndex] == "!" || UncertainZones[assayIndex] == "-")
@@ -613,7 +613,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
             }
 
-            // Signs are computed once, and then only subrules whose name equals the sample type
+            // Signs are computed once, and then only subrules whose name equals the sample name
             // are checked. When none matches, the last matching subrule's fail text is returned;
             // if no subrule carries that name, the message is empty.
             int controlRuleConditions = controlRuleProcessor.ControlSubrules.Count;
@@ -641,17 +641,17 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     if (dCts != null)
                         for (int i = 0; i < interpretiveAssays.Count; i++)
                         {
-                            if (!IsValid(currectDetectedMeanCts[i]))
+                            if (!IsValid(currentDetectedMeanCts[i]))
                                 continue;
-                            double ctGap = currectDetectedMeanCts[i] - minCtsPerAssay[i];
+                            double ctGap = currentDetectedMeanCts[i] - minCtsPerAssay[i];
                             dCts[i].Add(ctGap);
                         }
 
-                    return (signs, message, currectDetectedMeanCts, currentDetectedCounts);
+                    return (signs, message, currentDetectedMeanCts, currentDetectedCounts);
                 }
             }
 
-            return (currentSigns, message, currectDetectedMeanCts, currentDetectedCounts);
+            return (currentSigns, message, currentDetectedMeanCts, currentDetectedCounts);
         }
 
         private bool IsValid(double ctValue)

@@ -16,12 +16,12 @@ namespace Pelmemex.BioMark.BiomarkC19I
         public List<string> AssayNames { get; set; }
         public List<string> Tags { get; set; }
 
-        KeyValuePair<string, (string kind, List<string> tags, List<double> cts, List<bool> calls)> firstSampleInletTaggedCtsAndCallsBySampleInletKey;
+        KeyValuePair<string, (string taggedSampleName, List<string> tags, List<double> cts, List<bool> calls)> firstSampleInletTaggedCtsAndCallsBySampleInletKey;
 
         public bool Valid => string.IsNullOrEmpty(lastError);
 
         public string LastError => lastError;
-        public KeyValuePair<string, (string kind, List<string> tags, List<double> cts, List<bool> calls)> FirstSampleInletTaggedCtsAndCallsBySampleInletKey { get => firstSampleInletTaggedCtsAndCallsBySampleInletKey; set => firstSampleInletTaggedCtsAndCallsBySampleInletKey = value; }
+        public KeyValuePair<string, (string taggedSampleName, List<string> tags, List<double> cts, List<bool> calls)> FirstSampleInletTaggedCtsAndCallsBySampleInletKey { get => firstSampleInletTaggedCtsAndCallsBySampleInletKey; set => firstSampleInletTaggedCtsAndCallsBySampleInletKey = value; }
 
         public MoreSamplesValidator(InterpretiveAssays interpretiveAssays, List<string> assayNameTagPerInletList, List<string> sampleNameTagPerInletList, List<string> assayNames, List<string> tags)
         {
