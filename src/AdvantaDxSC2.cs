@@ -103,7 +103,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             // The span from min to max is cut into 100 steps, and the threshold walks down from
             // the top one step per iteration. With min 0 and max 20, a step is 0.2 and the
             // thresholds run 19.8, 19.6, ... 0.4.
-            double range = rangeValue / (double)granularity;
+            double range = rangeValue / granularity;
             List<double> array1 = new List<double>();
             List<double> array2 = new List<double>();
             double minVariance = double.MaxValue;
@@ -695,7 +695,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     sum += c;
                     count++;
                 }
-            return count == 0 ? INVALID_CT_VALUE : sum / (double)count;
+            return count == 0 ? INVALID_CT_VALUE : sum / count;
         }
     }
 }

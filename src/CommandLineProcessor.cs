@@ -1031,7 +1031,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
             }
             else
-                filteredAssayNameList = this.inputFileAssayNameList.Select(e=>((string)e.Clone())).ToList();
+                filteredAssayNameList = this.inputFileAssayNameList.ToList();
 
             // Assays are compared by count only. The names added to the message are the panel
             // assays not found in the file.

@@ -103,16 +103,15 @@ namespace Pelmemex.BioMark.BiomarkC19I
             bool result = true;
             for (int i = 0; i < interpretiveAssays.Count ; i++)
             {
-                int sign = (int)signs[i];
-                switch(sign)
+                switch(signs[i])
                 {
                     // Any
-                    case (int)Sign.Any:
+                    case Sign.Any:
                         {
                             // stays true
                             break;
                         }
-                    case (int)Sign.IndeterminedOrNegative:
+                    case Sign.IndeterminedOrNegative:
                         {
                             if (fromCtSigns[i] != Sign.Indetermined && fromCtSigns[i] != Sign.Negative)
                             {
@@ -120,7 +119,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                             }
                             break;
                         }
-                    case (int)Sign.IndeterminedOrPositive:
+                    case Sign.IndeterminedOrPositive:
                         {
                             if (fromCtSigns[i] != Sign.Indetermined && fromCtSigns[i] != Sign.Positive)
                             {

@@ -336,9 +336,9 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
             double result = double.NaN;
             if (!IsInvalidCtValue(cts[0]) && IsInvalidCtValue(cts[1]))
-                result = -(int)INVALID_CT_VALUE;
+                result = -INVALID_CT_VALUE;
             else if (IsInvalidCtValue(cts[0]) && !IsInvalidCtValue(cts[1]))
-                result = (int)INVALID_CT_VALUE;
+                result = INVALID_CT_VALUE;
             else if (IsInvalidCtValue(cts[0]) && IsInvalidCtValue(cts[1]))
                 result = double.NaN;
             else

@@ -518,12 +518,12 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
             for (int i = 0; i < activeRuleInterpretiveAssays.Count; i++)
             {
-                // Signs below -1 are special rule signs; they also accept a retest sign.
-                if ((int)signs[i] < -1)
+                // Signs below Negative are special rule signs; they also accept a retest sign.
+                if (signs[i] < Sign.Negative)
                 {
                     if (signs[i] == Sign.MethodFail)
                     {
-                        if ((int)fromCtSigns[i] != (int)Sign.Retest && fromCtSigns[i] != Sign.Negative)
+                        if (fromCtSigns[i] != Sign.Retest && fromCtSigns[i] != Sign.Negative)
                         {
                             matched = false;
                             break;
@@ -531,7 +531,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     }
                     else if (signs[i] == Sign.Pass)
                     {
-                        if ((int)fromCtSigns[i] != (int)Sign.Retest && fromCtSigns[i] != Sign.Positive)
+                        if (fromCtSigns[i] != Sign.Retest && fromCtSigns[i] != Sign.Positive)
                         {
                             matched = false;
                             break;
