@@ -57,7 +57,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
             else
                 reader = new StreamReader(filepath);
 
-            int csvRowCount = 0;
             string line;
             using (reader)
             while ((line = reader.ReadLine()) != null)
@@ -116,10 +115,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     }
 
                     string interpretation = values[NumInterpretiveAssays + 1];
-                    (Sign[] rule, string interpretation) rule = (interpretiveSigns, interpretation);
-                    rules.Add(rule);
+                    rules.Add((interpretiveSigns, interpretation));
                 }
-                csvRowCount++;
             }
 
             return success;

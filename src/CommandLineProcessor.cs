@@ -639,7 +639,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
             if (controlRuleProcessor.Formulae != null && controlRuleProcessor.Formulae.Length > 0)
             {
                 List<IRuleProcessor> list = new List<IRuleProcessor>();
-                int count = controlRuleProcessor.Formulae.Length;
                 foreach (Formula formula in controlRuleProcessor.Formulae)
                 {
                     string resultSelector = formula.ResultSelector;
@@ -674,7 +673,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
                             // General rule formulas select by "...Rule" names, while the keys end
                             // in "Interpretation", so the suffix is swapped before matching.
                             key = key.Replace("Interpretation", "Rule");
-                            IRuleProcessor p = kpair.Value;
                             if (key.Contains(resultSelector))
                             {
                                 list.Add(kpair.Value);
@@ -1658,7 +1656,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
                     if (!this.ruleHeaders.OutputFormat.Contains("Rev A") && formulaResults != null && formulaResults.Length > 0)
                     {
-                        string name1 = this.controlRuleProcessor.Name; // Now the control rule will be the final rule
                         Formula[] formulae = this.controlRuleProcessor.Formulae;
                         // Leaving the loop here skips writing this control's line.
                         if (formulae == null || formulae.Length < 1)
@@ -2001,7 +1998,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     foreach (var kpair in this.ruleProcessors)
                     {
                         IRuleProcessor ruleProcessor = kpair.Value;
-                        string name = ruleProcessor.Name; // Now the control rule will be the final rule
                         Formula[] formulae = ruleProcessor.Formulae;
                         if (formulae == null || formulae.Length < 1)
                             continue;

@@ -353,10 +353,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         private static bool IsInvalidCtValue( double ct )
         {
-            var diff = ct - INVALID_CT_VALUE;
-            var a_diff = Math.Abs(diff);
-            bool match = a_diff < EPSILON;
-            return match;
+            return Math.Abs(ct - INVALID_CT_VALUE) < EPSILON;
         }
 
         /// <summary>

@@ -49,9 +49,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
         {
             Dictionary<string, int> histogram = new Dictionary<string, int>();
             (string sampleName, List<string> tags, List<double> cts, List<bool> calls) value = firstSampleInletTaggedCtsAndCallsBySampleInletKey.Value;
-            string sampleName = value.sampleName;
             List<string> tags = value.tags;
-            List<bool> calls = value.calls;
 
             // Each entry in tags is a whole "Name<Tag>" string, so the histogram counts how often
             // each assay/tag pair occurs in the first sample inlet.

@@ -62,7 +62,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
         private bool ReadRuleFile(System.IO.StreamReader streamReader, string ruleKey = null)
         {
             bool success = true;
-            int lineNumber = 0;
             string line;
             bool isSpecifiedSection = false;
             while ((line = streamReader.ReadLine()) != null)
@@ -105,8 +104,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         formulas = GetSubruleFormulaeValues(fields, activeRuleInterpretiveAssayNumbers, formulaeNumber);
 
                     var outcome = fields[activeRuleInterpretiveAssayNumbers + formulaeNumber + 1];
-                    (Sign[] signs, object[] formulae, string) e = (signs, formulas, outcome);
-                    subrules.Add(e);
+                    subrules.Add((signs, formulas, outcome));
                 }
                 else if (isSpecifiedSection && fields[0].StartsWith("Value #"))
                 {
@@ -131,7 +129,6 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     formula.Operands = operands.ToArray();
 
                 }
-                lineNumber++;
             }
             return success;
         }
@@ -363,8 +360,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 }
                 cts[index].Add(Convert.ToDouble(fields[6]));
                 calls[index].Add(fields[8] == "Pass" || fields[8] == "mPass");
-                (string sampleName, List<double>[] cts, List<bool>[] calls) e = (sampleName, cts, calls);
-                ctsAndCallsBySampleInletKey.Add(sampleInletKey, e);
+                ctsAndCallsBySampleInletKey.Add(sampleInletKey, (sampleName, cts, calls));
             }
         }
 
