@@ -103,35 +103,35 @@ namespace Pelmemex.BioMark.BiomarkC19I
             // The span from min to max is cut into 100 steps, and the threshold walks down from
             // the top one step per iteration. With min 0 and max 20, a step is 0.2 and the
             // thresholds run 19.8, 19.6, ... 0.4.
-            double range = rangeValue / granularity;
-            List<double> array1 = new List<double>();
-            List<double> array2 = new List<double>();
+            double step = rangeValue / granularity;
+            List<double> upperGroup = new List<double>();
+            List<double> lowerGroup = new List<double>();
             double minVariance = double.MaxValue;
             int index = 0;
             // Only 99 thresholds are tried, so the lowest candidate stays one step above the
             // minimum and the lower group is never forced empty by the threshold itself.
             for (int i = 0; i < (granularity - 1); i++)
             {
-                double minLimit = maxValue - ((i + 1) * range);
-                array1.Clear();
-                array2.Clear();
+                double minLimit = maxValue - ((i + 1) * step);
+                upperGroup.Clear();
+                lowerGroup.Clear();
                 foreach (double dCt in dCts)
                 {
                     // The upper group holds values at or above the threshold and the lower group
                     // holds the rest. The split with the smallest summed squared deviation wins,
                     // which separates a high-gap cluster from the bulk.
                     if (dCt >= minLimit)
-                        array1.Add(dCt);
+                        upperGroup.Add(dCt);
                     else
-                        array2.Add(dCt);
+                        lowerGroup.Add(dCt);
                 }
 
                 // Average throws on an empty array, so a threshold that leaves either group empty
                 // throws here. With all gaps equal, the step is zero and every value lands in the
                 // upper group.
-                double variance1 = GetVariance(array1.ToArray());
-                double variance2 = GetVariance(array2.ToArray());
-                double variance = variance1 + variance2;
+                double upperVariance = GetVariance(upperGroup.ToArray());
+                double lowerVariance = GetVariance(lowerGroup.ToArray());
+                double variance = upperVariance + lowerVariance;
                 // The strict comparison keeps the first, highest threshold among equal scores.
                 if (variance < minVariance)
                 {
@@ -141,7 +141,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             }
 
             List<double> array = new List<double>();
-            double minLimitFinal = maxValue - ((index + 1) * range);
+            double minLimitFinal = maxValue - ((index + 1) * step);
             foreach (double dCt in dCts)
                 if (dCt >= minLimitFinal)
                     array.Add(dCt);

@@ -610,9 +610,9 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 // Files other than .csv are decoded in full into memory and wrapped in a seekable
                 // stream, so Rewind works the same for both formats. The decoded text is
                 // re-encoded as ASCII, which replaces non-ASCII characters with '?'.
-                string temp = Cipher.ReadEncodedFile(ruleFile, Cipher.Scheme.BiomarkScheme);
-                byte[] t1 = Encoding.ASCII.GetBytes(temp);
-                MemoryStream memoryStream = new MemoryStream(t1);
+                string decodedText = Cipher.ReadEncodedFile(ruleFile, Cipher.Scheme.BiomarkScheme);
+                byte[] bytes = Encoding.ASCII.GetBytes(decodedText);
+                MemoryStream memoryStream = new MemoryStream(bytes);
                 streamReader = new StreamReader(memoryStream);
             }
 
@@ -704,7 +704,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
             {
                 bool valid = true;
                 int indexDataHeader = -1;
-                int indexSampleInetPalte = -1;
+                int indexSampleInletPlate = -1;
 
                 string line;
                 int count = 0;
@@ -738,7 +738,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         // Starting the mapping section ends the data section, so mapping rows are
                         // never passed on as data rows.
                         indexDataHeader = -1;
-                        indexSampleInetPalte = count + 1;
+                        indexSampleInletPlate = count + 1;
                     }
 
                     if (valid)
@@ -753,7 +753,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                         ProcessDataRows(fields);
                     }
 
-                    if (fields.Length > 1 && indexSampleInetPalte != -1 && count >= indexSampleInetPalte)//skip ahead to the data section
+                    if (fields.Length > 1 && indexSampleInletPlate != -1 && count >= indexSampleInletPlate)//skip ahead to the data section
                     {
                         ProcessSampleInletToPlateMappingRows(fields);
                     }
@@ -803,7 +803,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     stringToInt = false;
                 }
 
-                if (versionParts.Length < 3 || !stringToInt ) // At least three subversions are needed to begin the comparison
+                if (versionParts.Length < NUMBER_OF_LEVEL || !stringToInt ) // At least three subversions are needed to begin the comparison
                 {
                     this.inputFileDataError = this.ruleHeaders.RealTimeAnalysisVersion + " is not supported.\n";
                     string message = this.inputFileDataError;
@@ -1505,10 +1505,10 @@ namespace Pelmemex.BioMark.BiomarkC19I
             Dictionary<string, List<string>> controlsByPlate = new Dictionary<string, List<string>>();
             bool hasSampleInletMapping = this.sampleInletToPlateMapping.Count > 0;
 
-            foreach (var kp_cs in this.controlRuleProcessor.InterpretationsBySampleInletKey)
+            foreach (var kpControl in this.controlRuleProcessor.InterpretationsBySampleInletKey)
             {
-                string key = kp_cs.Key;
-                (string name, _, _, _, _, _) = kp_cs.Value;
+                string key = kpControl.Key;
+                (string name, _, _, _, _, _) = kpControl.Value;
                 string plateKey = "$$";
                 if (this.IsMoreSamples())
                     key = key.Substring(0, key.IndexOf("<"));

@@ -20,13 +20,13 @@ namespace Pelmemex.BioMark.BiomarkC19I
             var ctsArray = cts.ToArray();
             var callsArray = calls.ToArray();
             int len = ctsArray.Length;
-            double sum2 = 0d; // Count Detected Assay Replicates
+            double detectedCtsSum = 0d;
             int detectedCount = 0;
             for (int i = 0; i < len; i++)
             {
                 if (callsArray[i])
                 {
-                    sum2 += cts[i];
+                    detectedCtsSum += cts[i];
                     detectedCount++;
 
                 }
@@ -34,7 +34,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
             double meanDetectedCts = double.NaN;
             if (detectedCount > 0)
-                meanDetectedCts = sum2 / detectedCount;
+                meanDetectedCts = detectedCtsSum / detectedCount;
 
             return (meanDetectedCts, detectedCount);
         }
@@ -54,31 +54,31 @@ namespace Pelmemex.BioMark.BiomarkC19I
             var callsArray = calls.ToArray();
             int len = ctsArray.Length;
             // 2 means over the same list.
-            double sum2 = 0d; // Count Detected Assay Replicates
+            double detectedCtsSum = 0d;
             int detectedCount = 0;
-            double sum3 = 0d; // Count Valid Cts
+            double validCtsSum = 0d;
             int validCtsCount = 0;
             for (int i = 0; i < len; i++)
             {
                 if (callsArray[i])
                 {
-                    sum2 += cts[i];
+                    detectedCtsSum += cts[i];
                     detectedCount++;
                     
                 }
                 if (!IsInvalidCtValue(cts[i]))
                 {
-                    sum3 += cts[i];
+                    validCtsSum += cts[i];
                     validCtsCount++;
                 }
             }
             double meanDetectedCts = INVALID_CT_VALUE;
             if (detectedCount > 0)
-                meanDetectedCts = sum2 / detectedCount;
+                meanDetectedCts = detectedCtsSum / detectedCount;
 
             double meanCts = INVALID_CT_VALUE;
             if (validCtsCount > 0)
-                meanCts = sum3 / validCtsCount;
+                meanCts = validCtsSum / validCtsCount;
             return (meanDetectedCts, detectedCount, meanCts, validCtsCount);
         }
 

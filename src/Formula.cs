@@ -193,7 +193,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
 
         private bool IsMultipleSigns(Sign sign)
         {
-            return sign <= Sign.IndeterminedOrNegative; // Sign.IndeterminedOrNegative = -2, Sign.IndeterminedOrPositive = -3, 
+            return sign <= Sign.IndeterminedOrNegative; // Sign.IndeterminedOrNegative = -3, Sign.IndeterminedOrPositive = -4
         }
 
 

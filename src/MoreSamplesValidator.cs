@@ -62,26 +62,26 @@ namespace Pelmemex.BioMark.BiomarkC19I
             }
 
             int count = -1;
-            string a = string.Empty;
-            string t = string.Empty;
+            string firstAssay = string.Empty;
+            string firstTag = string.Empty;
             foreach (KeyValuePair<string, int> pair in histogram)
             {
                 string nameTagPair = pair.Key;
                 (string name, string tag) = ParseNameTagPair(nameTagPair);
-                int c = pair.Value;
+                int pairCount = pair.Value;
 
                 // The first pair sets the reference count; every later pair must match it. For
                 // example, A<T1> twice and A<T2> twice passes, but a third A<T2> fails.
                 if (count == -1)
                 {
-                    count = c;
-                    a = name;
-                    t = tag;
+                    count = pairCount;
+                    firstAssay = name;
+                    firstTag = tag;
                 }
-                else if (c != count)
+                else if (pairCount != count)
                 {
-                    lastError = "Number of assay-replicates mismatch: (assay = " + name + " tag = " + tag + " count = " + c 
-                        + ") and (assay = " + a + " tag = " + t + " count = " + count + ")";
+                    lastError = "Number of assay-replicates mismatch: (assay = " + name + " tag = " + tag + " count = " + pairCount 
+                        + ") and (assay = " + firstAssay + " tag = " + firstTag + " count = " + count + ")";
                     return false;
                 }
             }
