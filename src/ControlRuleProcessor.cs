@@ -235,7 +235,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     if ( formula == null ) throw new System.Exception( "The specified fromula names are inconsistent." );
 
                     // Set if reporting
-                    formula.IsReporting = ( fields[ 2 ].Contains( "Not" ) ? false : true );
+                    formula.IsReporting = !fields[ 2 ].Contains( "Not" );
 
                     // Set report culumn header
                     formula.ReportColumnHeader = fields[ 3 ];

@@ -375,7 +375,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 // outcomes return.
                 if (ruleName.Contains(ResultSelector))
                 {
-                    var (sampleInlet, (ruleRequirements, signs, interpretation, meanCts, detectedCounts, interpreteParameters)) = rule.ApplyRule(CurrentSampleInlet);
+                    var (sampleInlet, (sampleName, signs, interpretation, meanCts, detectedCounts, formulaResults)) = rule.ApplyRule(CurrentSampleInlet);
 
                     // The implementation (for Iteration 1.5 or 1.6) doesn't support 'More-samples'.
                     if (sampleInlet != CurrentSampleInlet) return (false, "Inconclusive");

@@ -44,8 +44,8 @@ namespace Pelmemex.BioMark.BiomarkC19I
                 else if (name == "Interpretive Software Version") InterpretiveSoftwareVersion = value;
                 else if (name == "Output Format") OutputFormat = value;
                 else if (name == "Real-Time Analysis Version") RealTimeAnalysisVersion = value;
-                else if (name == "Multiplex") Multiplex = (value == "Yes" ? true : false);
-                else if (name == "Multiple Report") MultipleReport = (value == "Yes" ? true : false);
+                else if (name == "Multiplex") Multiplex = value == "Yes";
+                else if (name == "Multiple Report") MultipleReport = value == "Yes";
                 else if (name == "Empty Assay") EmptyAssayName = value;
                 else if (name == "Positive Rule") PositiveRule = value;
                 else if (name == "Negative Rule") NegativeRule = value;

@@ -113,7 +113,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
                     var formula = GetFormulaByName(name);
                     if (formula == null) throw new Exception("The specified fromula names are inconsistent.");
 
-                    formula.IsReporting = fields[2].Contains("Not") ? false : true;
+                    formula.IsReporting = !fields[2].Contains("Not");
                     formula.ReportColumnHeader = fields[3];
                     formula.Operator = fields[4];
                     formula.ResultSelector = fields[5];
