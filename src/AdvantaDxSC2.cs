@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Messaging;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace Pelmemex.BioMark.BiomarkC19I
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Pelmemex.BioMark.BiomarkC19I
 {
