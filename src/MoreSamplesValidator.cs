@@ -48,8 +48,7 @@ namespace Pelmemex.BioMark.BiomarkC19I
         public bool ValidateAssayReplicates()
         {
             Dictionary<string, int> histogram = new Dictionary<string, int>();
-            (string sampleName, List<string> tags, List<double> cts, List<bool> calls) value = firstSampleInletTaggedCtsAndCallsBySampleInletKey.Value;
-            List<string> tags = value.tags;
+            List<string> tags = firstSampleInletTaggedCtsAndCallsBySampleInletKey.Value.tags;
 
             // Each entry in tags is a whole "Name<Tag>" string, so the histogram counts how often
             // each assay/tag pair occurs in the first sample inlet.
